@@ -25,7 +25,7 @@ namespace RALNONOR
                 {
                     String sparsePkgName = args[i];
                     removeSparsePackage(sparsePkgName);
-                    registerSparsePackage(installPath, installPath+ "\\" + sparsePkgName + ".msix");
+                    registerSparsePackage(installPath, installPath+ Path.DirectorySeparatorChar + sparsePkgName + ".msix");
                     
                 }
             }
