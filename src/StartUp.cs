@@ -97,8 +97,7 @@ namespace RALNONOR
                     if (package.Id.Name == pkgName)
                     {
                         Trace.WriteLine("[drameza] removeSparsePackage pkgName: " + pkgName + " start.");
-                        var fileName = Path.GetFileName(package.InstalledPath);
-                        var result = packageManager.RemovePackageAsync(fileName);
+                        var result = packageManager.RemovePackageAsync(package.Id.FullName);
 
                         ManualResetEvent opCompletedEvent = new ManualResetEvent(false);
                         result.Completed = new AsyncOperationWithProgressCompletedHandler<DeploymentResult, DeploymentProgress>((depProgress, status) =>

@@ -1,6 +1,7 @@
 // Stand-in for the Windows deployment API (Windows.Foundation, Windows.Management.Deployment), which only Windows has.
 // Its package store is the folder named by WINDOWSAPPS (default: WindowsApps under the temp folder): one sub-folder
-// for each registered package, named after its .msix file, holding the external location it was registered with.
+// for each registered package, named after its .msix file (the package's name and full name here), holding the
+// external location it was registered with.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,12 +36,12 @@ namespace Windows.Management.Deployment
     public class PackageId
     {
         public string Name { get; init; }
+        public string FullName { get; init; }
     }
 
     public class Package
     {
         public PackageId Id { get; init; }
-        public string InstalledPath { get; init; }
     }
 
     // Runs at once, so it has finished before it is returned; Completed then calls its handler when it is set.
@@ -64,7 +65,7 @@ namespace Windows.Management.Deployment
         static string Store => Environment.GetEnvironmentVariable("WINDOWSAPPS") ?? Path.Combine(Path.GetTempPath(), "WindowsApps");
 
         public IEnumerable<Package> FindPackages() =>
-            Directory.CreateDirectory(Store).GetDirectories().Select(d => new Package { Id = new PackageId { Name = d.Name }, InstalledPath = d.FullName });
+            Directory.CreateDirectory(Store).GetDirectories().Select(d => new Package { Id = new PackageId { Name = d.Name, FullName = d.Name } });
 
         public IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> AddPackageByUriAsync(Uri packageUri, AddPackageOptions options) =>
             new DeploymentOperation(() =>
