@@ -63,7 +63,7 @@ namespace RALNONOR
                 var deploymentOp = packageManager.AddPackageByUriAsync(packageUri, addOptions);
 
                 ManualResetEvent opCompletedEvent = new ManualResetEvent(false);
-                deploymentOp.Completed = new AsyncOperationWithProgressCompletedHandler<DeploymentResult, DeploymentProgress>((depProgress, status) =>
+                deploymentOp.Completed = new AsyncOperationWithProgressCompletedHandler<DeploymentResult, DeploymentProgress>((asyncInfo, status) =>
                 {
                     opCompletedEvent.Set();
                 });
@@ -100,7 +100,7 @@ namespace RALNONOR
                         var result = packageManager.RemovePackageAsync(package.Id.FullName);
 
                         ManualResetEvent opCompletedEvent = new ManualResetEvent(false);
-                        result.Completed = new AsyncOperationWithProgressCompletedHandler<DeploymentResult, DeploymentProgress>((depProgress, status) =>
+                        result.Completed = new AsyncOperationWithProgressCompletedHandler<DeploymentResult, DeploymentProgress>((asyncInfo, status) =>
                         {
                             opCompletedEvent.Set();
                         });
