@@ -97,10 +97,10 @@ namespace RALNONOR
                     if (package.Id.Name == pkgName)
                     {
                         Trace.WriteLine("[drameza] removeSparsePackage pkgName: " + pkgName + " start.");
-                        var result = packageManager.RemovePackageAsync(package.Id.FullName);
+                        var deploymentOp = packageManager.RemovePackageAsync(package.Id.FullName);
 
                         ManualResetEvent opCompletedEvent = new ManualResetEvent(false);
-                        result.Completed = new AsyncOperationWithProgressCompletedHandler<DeploymentResult, DeploymentProgress>((asyncInfo, status) =>
+                        deploymentOp.Completed = new AsyncOperationWithProgressCompletedHandler<DeploymentResult, DeploymentProgress>((asyncInfo, status) =>
                         {
                             opCompletedEvent.Set();
                         });
